@@ -36,6 +36,8 @@ namespace BRATAVIK.Byrding
             // Bound before PatchAll, so patches that read Enabled find it set.
             Enabled = Config.Bind("General", "Enabled", true,
                 "Turn Byrding off without uninstalling it. Anything in the gear slots is moved back into your pack, so this is safe to toggle either way. If your pack is full it will keep trying until there is room; nothing is ever dropped.");
+            // Switching it either way while playing asks for a pass, so the gear moves out or back at once.
+            Enabled.SettingChanged += (_, _) => Reconcile.Request();
             OpenOnInventory = Config.Bind("General", "OpenWithInventory", true,
                 "Show the gear panel whenever the inventory is open. Turn off to keep it hidden until you click the Gear button.");
             ShowSilhouettes = Config.Bind("Display", "SlotSilhouettes", true,
@@ -83,8 +85,8 @@ namespace BRATAVIK.Byrding
 
         private void OnDestroy()
         {
-            // UnpatchSelf removes only the patches made under this plugin's Harmony id.
-            _harmony?.UnpatchSelf();
+            // Given this plugin's Harmony id, UnpatchAll removes only the patches made under it.
+            _harmony?.UnpatchAll(PluginGuid);
         }
     }
 }

@@ -461,11 +461,11 @@ namespace BRATAVIK.Byrding
                     ItemDrop.ItemData landed = inv.GetItemAt(__state.ToPos.x, __state.ToPos.y);
 
                     // Landing in a gear slot means the item should be worn.
-                    if (toSlot >= 0 && Slots.RoleOf(toSlot) == ItemData.KindGear)
+                    if (toSlot >= 0 && Slots.RoleOf(toSlot) == Role.Gear)
                     {
                         Wear(player, inv, landed, true);
                     }
-                    else if (toSlot < 0 && __state.FromSlot >= 0 && Slots.RoleOf(__state.FromSlot) == ItemData.KindGear)
+                    else if (toSlot < 0 && __state.FromSlot >= 0 && Slots.RoleOf(__state.FromSlot) == Role.Gear)
                     {
                         Wear(player, inv, landed, false);
                     }
@@ -473,7 +473,7 @@ namespace BRATAVIK.Byrding
 
                 // After a swap, the item that was in the target can end up in the source gear
                 // slot.
-                if (__state.FromIsPlayer && __state.FromSlot >= 0 && Slots.RoleOf(__state.FromSlot) == ItemData.KindGear)
+                if (__state.FromIsPlayer && __state.FromSlot >= 0 && Slots.RoleOf(__state.FromSlot) == Role.Gear)
                 {
                     // Whatever now sits in the gear slot the drag came from gets worn.
                     Wear(player, inv, inv.GetItemAt(__state.FromPos.x, __state.FromPos.y), true);
@@ -691,7 +691,7 @@ namespace BRATAVIK.Byrding
                 for (int slot = 0; slot < 18; slot++)
                 {
                     // Only slots in the gear role are re-worn.
-                    if (Slots.RoleOf(slot) != ItemData.KindGear) { continue; }
+                    if (Slots.RoleOf(slot) != Role.Gear) { continue; }
                     Vector2i pos = Geometry.SlotPos(slot, visible, width);
                     ItemDrop.ItemData item = __instance.GetItemAt(pos.x, pos.y);
                     if (item == null || !Slots.Fits(slot, item)) { continue; }
