@@ -156,14 +156,14 @@ namespace Byrding.Tests
         [Fact]
         public void J8_ShiftNumberDrawsOrSheathesTheWeaponInItsSlotInsteadOfTheHotbar()
         {
-            Run("spawn BronzeSword", "spawn BronzeHelmet", "open", "drag 0 0 1 5", "drag 1 0 0 0", "close");
-            Run("press LeftShift+Alpha1");
-            Assert.True(Worn(1, 5));
-            Assert.False(Worn(0, 0));
-            Run("press LeftShift+Alpha1");
-            Assert.False(Worn(1, 5));
-
+            Run("spawn BronzeSword", "spawn BronzeHelmet", "open", "drag 0 0 2 5", "close");
             Run("press LeftShift+Alpha2");
+            Assert.True(Worn(2, 5));
+            Assert.False(Worn(1, 0));
+            Run("press LeftShift+Alpha2");
+            Assert.False(Worn(2, 5));
+
+            Run("press LeftShift+Alpha1");
             Assert.DoesNotContain(Inv.GetAllItems(), Player.IsItemEquiped);
         }
 
