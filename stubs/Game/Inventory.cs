@@ -6,13 +6,12 @@ using System.Runtime.CompilerServices;
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width;
     private int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
+    public Inventory(string name, int width, int height) { m_width = width; m_height = height; }
 
     public int GetWidth() { return m_width; }
     public int GetHeight() { return m_height; }

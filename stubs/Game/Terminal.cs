@@ -14,8 +14,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public Terminal Context;
-        public string[] Args;
-        public string FullLine;
     }
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
@@ -26,13 +24,11 @@ public class Terminal : MonoBehaviour
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
             Description = description;
             m_action = action;
             commands[command] = this;
         }
 
-        public string Command { get; }
         public string Description { get; }
         public void RunAction(ConsoleEventArgs args) { m_action(args); }
     }
@@ -58,7 +54,7 @@ public class Terminal : MonoBehaviour
     {
         var args = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
-        if (commands.TryGetValue(args[0], out var command)) command.RunAction(new ConsoleEventArgs { Context = this, Args = args, FullLine = text });
+        if (commands.TryGetValue(args[0], out var command)) command.RunAction(new ConsoleEventArgs { Context = this });
         else AddString("Unknown command: " + args[0]);
     }
 }
