@@ -28,7 +28,8 @@ namespace Byrding.Tests
             Assert.Contains("## Nudge the gear panel vertically, in UI units. Positive moves it up.", cfg);
             Assert.True(Access.Ready);
             int patches = typeof(ByrdingPlugin).Assembly.GetTypes().Count(t => t.IsDefined(typeof(HarmonyPatch), false));
-            Assert.Equal(patches, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(ByrdingPlugin.PluginGuid)));
+            int Patched() => Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(ByrdingPlugin.PluginGuid));
+            Assert.Equal(patches, Patched());
 
             File.WriteAllText(path, cfg.Replace("PanelOffsetY = 0", "PanelOffsetY = 12.5"));
             UnityEngine.Object.Destroy(World.Plugin.gameObject);
@@ -36,7 +37,7 @@ namespace Byrding.Tests
             World.LoadPlugin();
             Assert.Equal(12.5f, ByrdingPlugin.PanelOffsetY.Value);
             ByrdingPlugin.PanelOffsetY.Value = 0f;
-            Assert.Equal(patches, Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(ByrdingPlugin.PluginGuid)));
+            Assert.Equal(patches, Patched());
         }
 
         [Fact]

@@ -43,11 +43,15 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float SlotsUsedPercentage() { return 100f * Used / Cells; }
 
+    private List<ItemDrop.ItemData> StacksOf(string name, int worldLevel)
+    {
+        return m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel == worldLevel).ToList();
+    }
+
     /// Room left on the stacks of that item.
     public int FindFreeStackSpace(string name, int worldLevel)
     {
-        return m_inventory.Where(i => i.m_shared.m_name == name && i.m_worldLevel == worldLevel)
-            .Sum(i => Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
+        return StacksOf(name, worldLevel).Sum(i => Math.Max(0, i.m_shared.m_maxStackSize - i.m_stack));
     }
 
     /// A stack of zero or less means the item's whole stack.
@@ -63,7 +67,7 @@ public class Inventory
     {
         if (!CanAddItem(item, item.m_stack)) return false;
         int left = item.m_stack;
-        foreach (var other in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name && i.m_worldLevel == item.m_worldLevel).ToList())
+        foreach (var other in StacksOf(item.m_shared.m_name, item.m_worldLevel))
         {
             int move = Math.Min(left, other.m_shared.m_maxStackSize - other.m_stack);
             if (move <= 0) continue;

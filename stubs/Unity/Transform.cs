@@ -9,7 +9,6 @@ namespace UnityEngine
         [NonSerialized] private Transform _parent;
         [NonSerialized] private readonly List<Transform> _children = new List<Transform>();
 
-        public Vector3 localPosition;
         public Vector3 localScale = Vector3.one;
 
         public Transform parent => _parent;
@@ -44,8 +43,9 @@ namespace UnityEngine
             return false;
         }
 
-        /// The point in the parent's space where this transform's own origin sits.
-        protected virtual Vector3 Origin() { return localPosition; }
+        /// The point in the parent's space where this transform's own origin sits: a plain transform sits at
+        /// its parent's origin.
+        protected virtual Vector3 Origin() { return new Vector3(0f, 0f, 0f); }
 
         public Vector3 TransformPoint(Vector3 point)
         {
