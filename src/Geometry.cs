@@ -249,8 +249,8 @@ namespace BRATAVIK.Byrding
 
         /// <summary>
         /// Follows the gear rows when the visible row count changes. Items that sat in a slot move to that
-        /// slot's new cell; anything else left in a hidden row goes to a free bag cell, or stays put when
-        /// there is none.
+        /// slot's new cell; anything else left in a hidden row goes to a free bag cell, or, with the bag full,
+        /// to a hidden cell that no slot item is headed for.
         /// </summary>
         private static void Relocate(Inventory inv, int oldVisible, int newVisible)
         {
@@ -279,7 +279,18 @@ namespace BRATAVIK.Byrding
                         // Each move sets m_gridPos at once, so the next search already sees that
                         // cell as taken.
                         Vector2i free = FindFreePackCell(inv, newVisible);
-                        // With no free bag cell, the item keeps its current cell.
+                        // With the bag full, the item keeps its cell unless a slot item is headed there or the
+                        // cell lies past the new gear rows; then it takes the last hidden cell left free.
+                        if (free.x < 0 && !IsFreeHiddenCell(inv, slots, item, item.m_gridPos, newVisible, width))
+                        {
+                            for (int c = (3 * width) - 1; c >= 0 && free.x < 0; c--)
+                            {
+                                Vector2i cell = SlotPos(c, newVisible, width);
+                                if (IsFreeHiddenCell(inv, slots, item, cell, newVisible, width)) { free = cell; }
+                            }
+                        }
+
+                        // With no such cell either, the item keeps its current cell.
                         if (free.x >= 0) { item.m_gridPos = free; }
                     }
                 }
@@ -296,6 +307,16 @@ namespace BRATAVIK.Byrding
                 ByrdingPlugin.Log?.LogInfo("Byrding: visible inventory rows changed from " + oldVisible + " to " + newVisible + ", gear slots moved with them.");
             }
             catch (System.Exception e) { Safety.Failed("Geometry.Relocate", e); }
+        }
+
+        /// <summary>True for a cell of the new gear rows that no slot item is headed for and that holds nothing
+        /// but <paramref name="item"/> or a slot item, which leaves in Relocate's last pass.</summary>
+        private static bool IsFreeHiddenCell(Inventory inv, ItemDrop.ItemData[] slots, ItemDrop.ItemData item, Vector2i cell, int visibleRows, int width)
+        {
+            int index = ((cell.y - visibleRows) * width) + cell.x;
+            if (index < 0 || index >= 3 * width || (index < 18 && slots[index] != null)) { return false; }
+            ItemDrop.ItemData there = inv.GetItemAt(cell.x, cell.y);
+            return there == null || there == item || System.Array.IndexOf(slots, there) >= 0;
         }
 
         private static int _knownVisibleRows = -1;

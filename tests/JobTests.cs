@@ -52,6 +52,10 @@ namespace Byrding.Tests
             Run("rows 12");
             Assert.Equal(12, Inv.GetHeight());
             Assert.Same(helmet, At(0, 9));
+            // With the pack full, a bag item in a row that turns into gear cells still keeps a cell of its own.
+            Run("spawn Wood 3600", "rows 8");
+            Assert.Same(helmet, At(0, 8));
+            Assert.All(Inv.GetAllItems(), i => Assert.Same(i, At(i.m_gridPos.x, i.m_gridPos.y)));
         }
 
         [Fact]
