@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using BRATAVIK.Byrding;
@@ -43,6 +44,8 @@ namespace Byrding.Tests
             Default(ByrdingPlugin.ShowSilhouettes);
             Default(ByrdingPlugin.PanelOffsetX);
             Default(ByrdingPlugin.HotkeysInInventory);
+            // Each test is a session of its own, so what Safety reported once it may report again.
+            ((System.Collections.Generic.HashSet<string>)typeof(Safety).GetField("Reported", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         }
 
         private static void Default<T>(ConfigEntry<T> entry) { entry.Value = entry.DefaultValue; }
