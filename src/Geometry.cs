@@ -313,8 +313,9 @@ namespace BRATAVIK.Byrding
         /// but <paramref name="item"/> or a slot item, which leaves in Relocate's last pass.</summary>
         private static bool IsFreeHiddenCell(Inventory inv, ItemDrop.ItemData[] slots, ItemDrop.ItemData item, Vector2i cell, int visibleRows, int width)
         {
-            int index = ((cell.y - visibleRows) * width) + cell.x;
-            if (index < 0 || index >= 3 * width || (index < 18 && slots[index] != null)) { return false; }
+            if (cell.y < visibleRows || cell.y >= visibleRows + 3) { return false; }
+            int slot = SlotAt(cell, visibleRows, width);
+            if (slot >= 0 && slots[slot] != null) { return false; }
             ItemDrop.ItemData there = inv.GetItemAt(cell.x, cell.y);
             return there == null || there == item || System.Array.IndexOf(slots, there) >= 0;
         }
