@@ -86,10 +86,10 @@ namespace BRATAVIK.Byrding
 
         // ----- grid coordinates ----------------------------------------------------------------
 
-        /// <summary>Coordinates for loot slot <paramref name="index"/> when <paramref name="visibleRows"/> are on show.</summary>
+        /// <summary>Coordinates for gear slot <paramref name="index"/> when <paramref name="visibleRows"/> are on show.</summary>
         public static Vector2i SlotPos(int index, int visibleRows, int width)
         {
-            // Loot slots fill the hidden rows row by row. With width 8 and 4 visible rows, slot 9
+            // Gear slots fill the hidden rows row by row. With width 8 and 4 visible rows, slot 9
             // is (1, 5).
             return new Vector2i(index % width, visibleRows + (index / width));
         }
@@ -103,7 +103,7 @@ namespace BRATAVIK.Byrding
             return SlotPos(index, VisibleRows(player), width);
         }
 
-        /// <summary>Which loot slot owns this cell, or -1 when it is a visible bag cell or an unoccupied spare.</summary>
+        /// <summary>Which gear slot owns this cell, or -1 when it is a visible bag cell or an unoccupied spare.</summary>
         public static int SlotAt(Vector2i pos, int visibleRows, int width)
         {
             // Cells above the hidden rows never belong to a slot.
@@ -257,7 +257,7 @@ namespace BRATAVIK.Byrding
             try
             {
                 int width = inv.GetWidth();
-                // One entry per loot slot, indexed the same way as SlotPos.
+                // One entry per gear slot, indexed the same way as SlotPos.
                 ItemDrop.ItemData[] slots = new ItemDrop.ItemData[18];
 
                 // Read every slot first, before moving anything, so one move cannot overwrite another.
