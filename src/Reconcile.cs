@@ -157,8 +157,8 @@ internal static class Reconcile
 
          bool wrongSlot = !Slots.Fits(slot, item);
          // Gear slots hold only worn items. Other roles may hold unworn items that fit.
-         bool wornOutsideIt = Slots.RoleOf(slot) == Role.Gear && !player.IsItemEquiped(item);
-         if (!wrongSlot && !wornOutsideIt) continue;
+         bool unwornInGearSlot = Slots.RoleOf(slot) == Role.Gear && !player.IsItemEquiped(item);
+         if (!wrongSlot && !unwornInGearSlot) continue;
 
          var free = Geometry.FindFreePackCell(inv, visible);
          if (free.x < 0)
