@@ -223,9 +223,9 @@ namespace BRATAVIK.Byrding
                 int which = Array.IndexOf(Layout[g].Slots, index);
                 if (which < 0) continue;
 
-                int rc = which % Columns;
+                int column = which % Columns;
                 int row = which / Columns;
-                float x = PadOf(pitch) + (rc + 0.5f) * pitch;
+                float x = PadOf(pitch) + (column + 0.5f) * pitch;
                 float y = GroupTop(g, pitch) + CaptionOf(pitch) + (row + 0.5f) * pitch;
                 // Y is negated because UI positions grow upwards while this layout is measured
                 // downwards. Slot 10 at a pitch of 70 is column 1, row 0 of Weapons: (137.2,
@@ -273,9 +273,9 @@ namespace BRATAVIK.Byrding
         {
             try
             {
-                var parent = element.transform.Find("binding");
-                if (parent == null) return;
-                var text = parent.GetComponent<TMP_Text>();
+                var binding = element.transform.Find("binding");
+                if (binding == null) return;
+                var text = binding.GetComponent<TMP_Text>();
                 if (text == null) return;
 
                 int num = Slots.Get(index)?.QuickIndex ?? -1;
