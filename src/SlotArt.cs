@@ -104,15 +104,15 @@ public static class SlotArt
    private static float Weapon(float x, float y)
    {
       // Upright blade tapering to a point, with crossguard, grip and pommel.
-      float shaft = Max(RoundRect(x, y, 0f, 0.28f, 0.17f, 0.54f, 0.030f), Abs(x) - (0.84f - y) * 0.62f);
+      float blade = Max(RoundRect(x, y, 0f, 0.28f, 0.17f, 0.54f, 0.030f), Abs(x) - (0.84f - y) * 0.62f);
       float cross = RoundRect(x, y, 0f, -0.34f, 0.50f, 0.080f, 0.035f);
       float grip = RoundRect(x, y, 0f, -0.56f, 0.075f, 0.16f, 0.030f);
-      float skid = Circle(x, y, 0f, -0.80f, 0.145f);
-      float head = Min(Min(shaft, cross), Min(grip, skid));
+      float pommel = Circle(x, y, 0f, -0.80f, 0.145f);
+      float sword = Min(Min(blade, cross), Min(grip, pommel));
 
       // A narrow groove cut out along the middle of the blade.
-      float notch = RoundRect(x, y, 0f, 0.30f, 0.050f, 0.40f, 0.025f);
-      return Max(head, -notch);
+      float groove = RoundRect(x, y, 0f, 0.30f, 0.050f, 0.40f, 0.025f);
+      return Max(sword, -groove);
    }
 
    private static float Ammo(float x, float y)
@@ -229,12 +229,12 @@ public static class SlotArt
          float d = bx * bx + by * by;
          if (d < best) best = d;
 
-         bool above = py >= iy, aboveJ = py < jy;
+         bool above = py >= iy, belowJ = py < jy;
          bool cross = ex * wy > ey * wx;
          // Each edge crossing the horizontal through py flips the sign. Rising edges count when
          // the point lies to their left, falling ones when it lies to their right. Half-open
          // ranges stop a vertex on that line from counting twice. An odd count means inside.
-         if ((above && aboveJ && cross) || (!above && !aboveJ && !cross)) sign = -sign;
+         if ((above && belowJ && cross) || (!above && !belowJ && !cross)) sign = -sign;
 
          j = i;
       }
