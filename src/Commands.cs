@@ -152,7 +152,7 @@ namespace BRATAVIK.Byrding
             int rows = Geometry.VisibleRows(p);
             int w = inv.GetWidth();
 
-            context?.AddString("Byrding 0.3.0" +
+            context?.AddString(ByrdingPlugin.PluginName + " " + ByrdingPlugin.PluginVersion +
                 (Geometry.Active ? "" : "  [INACTIVE]"));
             context?.AddString("  game fields bound: " + Access.Ready);
             // The three gear rows sit just below the visible rows. With 4 visible rows, for
